@@ -1,0 +1,11 @@
+namespace UdpSendTool
+{
+    /// <summary>
+    /// Light is declared first, so it is the default value.
+    /// </summary>
+    public enum AppTheme
+    {
+        Light,
+        Dark
+    }
+}
