@@ -378,12 +378,7 @@ namespace UdpSendTool
         public void UpdateIndex(int newIndex)
         {
             index = newIndex;
-            if (Container.Controls.Count > 0)
-            {
-                Label lblIdx = Container.Controls[0] as Label;
-                if (lblIdx != null)
-                    lblIdx.Text = string.Format("{0:D2}", newIndex);
-            }
+            lblIndex.Text = string.Format("{0:D2}", newIndex);
         }
 
         public void SetDescVisible(bool visible)
