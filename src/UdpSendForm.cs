@@ -552,6 +552,7 @@ namespace UdpSendTool
             catch (Exception ex)
             {
                 WriteSystemLog("布局渐变失败，已直接切换: " + ex.Message);
+                ApplyListLayout();
                 EndLayoutFade();
             }
         }
