@@ -24,7 +24,7 @@ namespace UdpSendTool.Tests
             Field<Button>(Form, "btnToggleTiled").PerformClick();
             Assert.True(WaitFor(() => !Field<bool>(Form, "layoutFading")));
             Form.RemoveCommandRow(Rows[2]);
-            string[] commands = { "say \"hi\"", "C:\\temp\\x", "" , "", "", "", "", "", "" };
+            string[] commands = { "say \"hi\"", "C:\\temp\\x", "", "", "", "", "", "", "" };
             string[] descs = { "line1\nline2", "", "tab\there", "", "", "", "", "", "" };
             for (int i = 0; i < Rows.Count; i++)
             {
