@@ -31,7 +31,6 @@ namespace UdpSendTool.Tests
         {
             if (Form != null) CloseForm();
             Clean();
-            ThemeManager.CurrentTheme = AppTheme.Light;
         }
 
         private static void Clean()
@@ -42,12 +41,11 @@ namespace UdpSendTool.Tests
                 Directory.Delete(Path.Combine(BaseDir, "presets"), true);
         }
 
-        protected UdpSendForm Open()
+        protected void Open()
         {
             Form = new UdpSendForm();
             Form.Show();
             Pump(100);
-            return Form;
         }
 
         /// <summary>Closing runs OnFormClosing, which saves config.json and frees port 9000.</summary>
@@ -77,11 +75,7 @@ namespace UdpSendTool.Tests
         protected static void Pump(int milliseconds)
         {
             var watch = Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < milliseconds)
-            {
-                Application.DoEvents();
-                System.Threading.Thread.Sleep(5);
-            }
+            WaitFor(() => watch.ElapsedMilliseconds >= milliseconds);
         }
 
         /// <summary>Pumps the message loop until the condition holds or five seconds pass.</summary>
