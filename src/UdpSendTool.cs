@@ -583,15 +583,16 @@ namespace UdpSendTool
                 if (string.IsNullOrEmpty(json)) return;
                 
                 StringBuilder result = new StringBuilder();
-                bool inString = false;
+                bool inString = false, escaped = false;
                 for (int i = 0; i < json.Length; i++)
                 {
                     char c = json[i];
-                    // A quote toggles string state unless the character before it is a backslash.
+                    // A quote toggles string state unless an unescaped backslash comes before it.
                     // Spaces, tabs and line breaks are removed only outside strings, so { "a b": 1
                     // } becomes {"a b":1}.
-                    if (c == '"' && (i == 0 || json[i-1] != '\\'))
+                    if (c == '"' && !escaped)
                         inString = !inString;
+                    escaped = inString && c == '\\' && !escaped;
                     if (!inString && (c == ' ' || c == '\t' || c == '\r' || c == '\n'))
                         continue;
                     result.Append(c);
@@ -620,15 +621,15 @@ namespace UdpSendTool
             {
                 char c = json[i];
                 
-                // A quote preceded by a backslash does not toggle inString, so \" stays inside the
-                // string.
+                // A quote preceded by an unescaped backslash does not toggle inString, so \" stays
+                // inside the string.
                 if (c == '"' && prev != '\\')
                     inString = !inString;
                 
                 if (inString)
                 {
                     result.Append(c);
-                    prev = c;
+                    prev = prev == '\\' ? ' ' : c;
                     continue;
                 }
                 

@@ -9,14 +9,14 @@ namespace UdpSendTool.Tests
         [Fact]
         public void EditDialog_FormatsAndCompactsJsonKeepingStringsAndHandsTextBack()
         {
-            const string compact = "{\"a b\":[1,2],\"c\":\"x, {y}\"}";
+            const string compact = "{\"p\":\"C:\\\\\",\"a b\":[1,2],\"c\":\"x, {y}\"}";
             using (var dialog = new ContentEditDialog(compact))
             {
                 dialog.Show();
                 var text = dialog.Controls.OfType<RichTextBox>().Single();
 
                 ButtonOf(dialog, "JSON 格式化").PerformClick();
-                Assert.Equal("{\n  \"a b\": [\n    1,\n    2\n  ],\n  \"c\": \"x, {y}\"\n}", text.Text.Replace("\r\n", "\n"));
+                Assert.Equal("{\n  \"p\": \"C:\\\\\",\n  \"a b\": [\n    1,\n    2\n  ],\n  \"c\": \"x, {y}\"\n}", text.Text.Replace("\r\n", "\n"));
 
                 ButtonOf(dialog, "JSON 压缩").PerformClick();
                 Assert.Equal(compact, text.Text);
