@@ -1328,7 +1328,7 @@ namespace UdpSendTool
                     return null;
 
                 var preset = new Preset();
-                var nameMatch = Regex.Match(json, "\"name\"\\s*:\\s*\"([^\"]*)\"");
+                var nameMatch = Regex.Match(json, "\"name\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
                 if (nameMatch.Success) preset.Name = UnescapeJson(nameMatch.Groups[1].Value);
                 var ipMatch = Regex.Match(json, "\"targetIP\"\\s*:\\s*\"([^\"]*)\"");
                 if (ipMatch.Success) preset.TargetIP = UnescapeJson(ipMatch.Groups[1].Value);
@@ -1377,7 +1377,7 @@ namespace UdpSendTool
                     if (obj.Contains("\"name\"") && obj.Contains("\"targetIP\""))
                     {
                         var preset = new Preset();
-                        var nameMatch = Regex.Match(obj, "\"name\"\\s*:\\s*\"([^\"]*)\"");
+                        var nameMatch = Regex.Match(obj, "\"name\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
                         if (nameMatch.Success) preset.Name = UnescapeJson(nameMatch.Groups[1].Value);
                         var ipMatch = Regex.Match(obj, "\"targetIP\"\\s*:\\s*\"([^\"]*)\"");
                         if (ipMatch.Success) preset.TargetIP = UnescapeJson(ipMatch.Groups[1].Value);
@@ -1587,12 +1587,10 @@ namespace UdpSendTool
         private string UnescapeJson(string str)
         {
             if (string.IsNullOrEmpty(str)) return "";
-            // Reverses the five escapes of EscapeJson for single values taken out by regex.
-            return str.Replace("\\\"", "\"")
-                      .Replace("\\\\", "\\")
-                      .Replace("\\n", "\n")
-                      .Replace("\\r", "\r")
-                      .Replace("\\t", "\t");
+            // Reverses the five escapes of EscapeJson for single values taken out by regex, in
+            // one pass, so the n after an escaped backslash stays a letter.
+            return Regex.Replace(str, "\\\\([\"\\\\nrt])", m => m.Groups[1].Value == "n" ? "\n"
+                : m.Groups[1].Value == "r" ? "\r" : m.Groups[1].Value == "t" ? "\t" : m.Groups[1].Value);
         }
 
         private string DecodeUnicodeEscapes(string str)
