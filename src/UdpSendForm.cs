@@ -1420,12 +1420,13 @@ namespace UdpSendTool
             for (int i = startIndex; i < json.Length; i++)
             {
                 char ch = json[i];
-                // Braces inside strings do not count: in {"a":"}"} the inner } is skipped. A quote
-                // preceded by a backslash does not toggle the string state.
+                // Braces inside strings do not count: in {"a":"}"} the inner } is skipped. A
+                // backslash in a string skips the character it escapes, so \" does not toggle the
+                // string state and \\ before a quote does not hide it.
+                if (inString && ch == '\\') { i++; continue; }
                 if (ch == '"')
                 {
-                    if (i == 0 || json[i - 1] != '\\')
-                        inString = !inString;
+                    inString = !inString;
                     continue;
                 }
                 if (inString) continue;
