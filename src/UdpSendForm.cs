@@ -1212,7 +1212,7 @@ namespace UdpSendTool
             return Path.Combine(presetsDir, GetSafeFileName(presetName) + ".json");
         }
 
-        internal void SavePreset(Preset preset)
+        internal bool SavePreset(Preset preset)
         {
             try
             {
@@ -1250,8 +1250,10 @@ namespace UdpSendTool
                 // The file name comes from the sanitised name, while the exact name is stored
                 // inside the file and is what gets read back.
                 File.WriteAllText(GetPresetFilePath(preset.Name), sb.ToString(), Encoding.UTF8);
+                return true;
             }
             catch (Exception ex) { MessageBox.Show($"保存预设失败: {ex.Message}", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+            return false;
         }
 
         internal void DeletePresetFile(string presetName)
@@ -1279,16 +1281,19 @@ namespace UdpSendTool
                 {
                     string oldJson = File.ReadAllText(oldPath, Encoding.UTF8);
                     var oldPresets = ParsePresets(oldJson);
+                    bool saved = true;
                     if (oldPresets != null && oldPresets.Count > 0)
                     {
                         foreach (var p in oldPresets)
                         {
-                            SavePreset(p);
+                            saved &= SavePreset(p);
                             presets.Add(p);
                         }
                     }
-                    // Deleted even if it held no readable presets.
-                    File.Delete(oldPath);
+                    // Deleted even if it held no readable presets, but kept when a preset could
+                    // not be written to its own file.
+                    if (saved)
+                        File.Delete(oldPath);
                     return;
                 }
 
@@ -1522,7 +1527,7 @@ namespace UdpSendTool
                 presets.Add(preset);
             }
 
-            SavePreset(preset);
+            if (!SavePreset(preset)) return;
             WriteSystemLog($"已保存预设: {preset.Name}");
             MessageBox.Show($"预设 \"{preset.Name}\" 已保存！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
