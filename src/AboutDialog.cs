@@ -22,11 +22,13 @@ namespace UdpSendTool
             // is swallowed so the dialog still opens.
             try
             {
-                var stream = System.Reflection.Assembly.GetExecutingAssembly()
-                    .GetManifestResourceStream("UdpSendTool.app.ico");
-                if (stream != null)
+                using (var stream = System.Reflection.Assembly.GetExecutingAssembly()
+                    .GetManifestResourceStream("UdpSendTool.app.ico"))
                 {
-                    this.Icon = new System.Drawing.Icon(stream);
+                    if (stream != null)
+                    {
+                        this.Icon = new System.Drawing.Icon(stream);
+                    }
                 }
             }
             catch { }
