@@ -607,6 +607,7 @@ namespace UdpSendTool
         {
             commandRows.Remove(row);
             panelCommands.Controls.Remove(row.Container);
+            row.Dispose();
             ReorderRows();
         }
 

@@ -36,6 +36,7 @@ namespace UdpSendTool
         private Point mouseDownPoint;
         private bool isDragging = false;
         private bool descsVisible = true;  // 说明框显隐状态
+        private System.Windows.Forms.ToolTip inputToolTip;
         
         public Panel Container { get; private set; }
         public TextBox InputBox { get; private set; }
@@ -96,7 +97,7 @@ namespace UdpSendTool
                 BorderStyle = BorderStyle.FixedSingle
             };
             InputBox.KeyDown += InputBox_KeyDown;
-            var inputToolTip = new System.Windows.Forms.ToolTip
+            inputToolTip = new System.Windows.Forms.ToolTip
             {
                 AutoPopDelay = 8000,
                 InitialDelay = 500,
@@ -444,7 +445,9 @@ namespace UdpSendTool
 
         public void Dispose()
         {
-            // Disposing the panel also disposes the child controls added to it.
+            // Disposing the panel also disposes the child controls added to it; the tooltip is
+            // a component of its own.
+            inputToolTip?.Dispose();
             Container?.Dispose();
         }
     }
