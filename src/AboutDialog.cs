@@ -102,7 +102,7 @@ namespace UdpSendTool
                 Text = "确定",
                 Location = DpiHelper.Pt(130, 155),
                 Size = DpiHelper.Sz(90, 30),
-                BackColor = Color.FromArgb(0, 123, 255),
+                BackColor = ThemeManager.BlueButtonColor,
                 ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat,
                 Font = new Font("Microsoft YaHei", 9F),

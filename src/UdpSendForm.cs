@@ -205,7 +205,7 @@ namespace UdpSendTool
                 Text = "保存配置",
                 Location = DpiHelper.Pt(625, 11),
                 Size = DpiHelper.Sz(80, 22),
-                BackColor = Color.FromArgb(40, 167, 69),
+                BackColor = ThemeManager.GreenButtonColor,
                 ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat,
                 Font = new Font("Microsoft YaHei", 8.5F),
@@ -295,7 +295,7 @@ namespace UdpSendTool
                 Text = "+ 添加新行",
                 Location = DpiHelper.Pt(15, 620),
                 Size = DpiHelper.Sz(100, 28),
-                BackColor = Color.FromArgb(0, 123, 255),
+                BackColor = ThemeManager.BlueButtonColor,
                 ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat,
                 Font = new Font("Microsoft YaHei", 9F, FontStyle.Bold),
@@ -308,7 +308,7 @@ namespace UdpSendTool
                 Text = "隐藏说明",
                 Location = DpiHelper.Pt(119, 620),
                 Size = DpiHelper.Sz(100, 28),
-                BackColor = Color.FromArgb(108, 117, 125),
+                BackColor = ThemeManager.GrayButtonColor,
                 ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat,
                 Font = new Font("Microsoft YaHei", 9F, FontStyle.Bold),
@@ -373,7 +373,7 @@ namespace UdpSendTool
                 Text = "清空日志",
                 Location = DpiHelper.Pt(750, 620),
                 Size = DpiHelper.Sz(100, 28),
-                BackColor = Color.FromArgb(108, 117, 125),
+                BackColor = ThemeManager.GrayButtonColor,
                 ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat,
                 Font = new Font("Microsoft YaHei", 9F, FontStyle.Bold),
@@ -675,17 +675,17 @@ namespace UdpSendTool
             if (isError)
             {
                 prefix = "[错误] ";
-                color = Color.Red;
+                color = ThemeManager.LogErrorColor;
             }
             else if (isSend)
             {
                 prefix = "[发送] ";
-                color = Color.FromArgb(40, 167, 69);
+                color = ThemeManager.LogSendColor;
             }
             else
             {
                 prefix = "[接收] ";
-                color = Color.FromArgb(0, 123, 255);
+                color = ThemeManager.LogReceiveColor;
             }
 
             string logMessage = $"{timestamp} {prefix}{message}\n";
@@ -710,7 +710,7 @@ namespace UdpSendTool
             string timestamp = DateTime.Now.ToString("HH:mm:ss.fff");
             string prefix = "[系统] ";
             // 明亮下用深一点的灰,暗黑下用浅一点的灰
-            Color color = ThemeManager.CurrentTheme == AppTheme.Light ? Color.FromArgb(80, 80, 80) : Color.FromArgb(160, 160, 160);
+            Color color = ThemeManager.SecondaryTextColor;
 
             string logMessage = $"{timestamp} {prefix}{message}\n";
 
