@@ -10,7 +10,7 @@ using System.Linq;
 namespace UdpSendTool
 {
     /// <summary>
-    /// Commands 行控件
+    /// 指令行控件
     /// </summary>
     public class CommandRow : IDisposable
     {
@@ -20,7 +20,7 @@ namespace UdpSendTool
         private const int DescTextMargin = 5;
         private const int RowHeightExpanded = 62;
         private const int RowHeightCollapsed = 42;
-        private const int RowHeightTiled = 38;   // Commands+Desc 模式：仅含指令输入框
+        private const int RowHeightTiled = 38;   // 平铺模式：仅含指令输入框
         private const int DescGap = 4;           // 指令框 → 说明框 间距
 
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
@@ -88,7 +88,7 @@ namespace UdpSendTool
 
             InputBox = new TextBox
             {
-                Location = DpiHelper.Pt(RowHeightCollapsed, 6),
+                Location = DpiHelper.Pt(42, 6),
                 Size = DpiHelper.Sz(460, 26),
                 Font = new Font("Consolas", 10.5f),
                 Tag = this,
@@ -104,8 +104,8 @@ namespace UdpSendTool
                 ReshowDelay = 300,
                 ShowAlways = true
             };
-            const int longThreshold = 30;       // Normal 模式：>30 字符才触发
-            const int longThresholdTiled = 15;  // Commands+Desc 模式（340px 窗口）：≈15 字符开始截断
+            const int longThreshold = 30;       // 列表模式：>30 字符才触发
+            const int longThresholdTiled = 15;  // 平铺模式（340px 宽的行）：≈15 字符开始截断
             InputBox.TextChanged += (s, e) =>
             {
                 int th = tiled ? longThresholdTiled : longThreshold;
@@ -124,7 +124,7 @@ namespace UdpSendTool
 
             DescBox = new TextBox
             {
-                Location = DpiHelper.Pt(RowHeightCollapsed, 31),
+                Location = DpiHelper.Pt(42, 31),
                 Size = DpiHelper.Sz(460, 22),
                 Font = new Font("Microsoft YaHei", 8.0f),
                 Tag = this,
@@ -151,7 +151,7 @@ namespace UdpSendTool
 
             DescBox.HandleCreated += (s, e) =>
             {
-                int padding = DpiHelper.S(5);
+                int padding = DpiHelper.S(DescTextMargin);
                 // EM_SETMARGINS takes the left margin in the low word of lParam and the right
                 // margin in the high word, so a padding of 5 gives (5 << 16) | 5 = 0x00050005. The
                 // message needs the native handle, which is why this runs in HandleCreated. The
