@@ -27,7 +27,7 @@ namespace UdpSendTool
                 {
                     if (stream != null)
                     {
-                        this.Icon = new System.Drawing.Icon(stream);
+                        this.Icon = new Icon(stream);
                     }
                 }
             }

@@ -36,9 +36,9 @@ namespace UdpSendTool
 			return size;
 		}
 
-		public static System.Drawing.Size Sz(int w, int h) => new System.Drawing.Size(S(w), S(h));
+		public static Size Sz(int w, int h) => new Size(S(w), S(h));
 
-		public static System.Drawing.Point Pt(int x, int y) => new System.Drawing.Point(S(x), S(y));
+		public static Point Pt(int x, int y) => new Point(S(x), S(y));
 
 		public static Padding Pd(int all) => new Padding(S(all));
 	}

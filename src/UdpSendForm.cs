@@ -115,7 +115,7 @@ namespace UdpSendTool
             // 图标
             try
             {
-                System.IO.Stream resStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("UdpSendTool.app.ico");
+                Stream resStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("UdpSendTool.app.ico");
                 if (resStream != null)
                 {
                     // If the embedded icon is missing or unreadable, the default icon stays.
@@ -964,7 +964,7 @@ namespace UdpSendTool
                 if (cleaned.Length % 2 != 0) return false;
                 // The + needs at least one digit, so input that cleans down to nothing, such as
                 // "0x", is not hex and falls back to text.
-                if (!System.Text.RegularExpressions.Regex.IsMatch(cleaned, "^[0-9A-Fa-f]+$")) return false;
+                if (!Regex.IsMatch(cleaned, "^[0-9A-Fa-f]+$")) return false;
 
                 result = new byte[cleaned.Length / 2];
                 for (int i = 0; i < result.Length; i++)
@@ -1001,7 +1001,7 @@ namespace UdpSendTool
                     config.Descs.Add(row.DescBox.Text);
                 }
 
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 sb.AppendLine("{");
                 sb.AppendLine("  \"targetIP\": \"" + EscapeJson(config.TargetIP) + "\",");
                 sb.AppendLine("  \"targetPort\": " + config.TargetPort + ",");
@@ -1548,7 +1548,7 @@ namespace UdpSendTool
                 if (json[i] == '"')
                 {
                     i++;
-                    var str = new System.Text.StringBuilder();
+                    var str = new StringBuilder();
                     while (i < json.Length)
                     {
                         char c = json[i];
@@ -1603,7 +1603,7 @@ namespace UdpSendTool
         private string DecodeUnicodeEscapes(string str)
         {
             if (string.IsNullOrEmpty(str) || !str.Contains("\\u")) return str;
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             for (int i = 0; i < str.Length; i++)
             {
                 // Needs six characters starting at i: a backslash, 'u' and four hex digits. At

@@ -36,7 +36,7 @@ namespace UdpSendTool
         private Point mouseDownPoint;
         private bool isDragging = false;
         private bool descsVisible = true;  // 说明框显隐状态
-        private System.Windows.Forms.ToolTip inputToolTip;
+        private ToolTip inputToolTip;
         
         public Panel Container { get; private set; }
         public TextBox InputBox { get; private set; }
@@ -97,7 +97,7 @@ namespace UdpSendTool
                 BorderStyle = BorderStyle.FixedSingle
             };
             InputBox.KeyDown += InputBox_KeyDown;
-            inputToolTip = new System.Windows.Forms.ToolTip
+            inputToolTip = new ToolTip
             {
                 AutoPopDelay = 8000,
                 InitialDelay = 500,
@@ -716,7 +716,7 @@ namespace UdpSendTool
                 var stream = System.Reflection.Assembly.GetExecutingAssembly()
                     .GetManifestResourceStream("UdpSendTool.app.ico");
                 // If the resource is missing or unreadable, the form keeps its default icon.
-                if (stream != null) this.Icon = new System.Drawing.Icon(stream);
+                if (stream != null) this.Icon = new Icon(stream);
             }
             catch { }
 
