@@ -411,8 +411,8 @@ namespace UdpSendTool
                     object value = key?.GetValue("AppsUseLightTheme");
                     // AppsUseLightTheme is a DWORD, and 0 means apps use the dark theme. A missing
                     // key or value, or any error, falls back to light.
-                    if (value is int)
-                        return (int)value == 0;
+                    if (value is int dword)
+                        return dword == 0;
                 }
             }
             catch { }
@@ -1347,14 +1347,14 @@ namespace UdpSendTool
                 var cmdsMatch = Regex.Match(json, "\"commands\"\\s*:\\s*\\[", RegexOptions.Singleline);
                 if (cmdsMatch.Success)
                 {
-                    int ci = cmdsMatch.Index + cmdsMatch.Length;
-                    preset.Commands = ParseJsonStringArray(json, ci);
+                    int startIndex = cmdsMatch.Index + cmdsMatch.Length;
+                    preset.Commands = ParseJsonStringArray(json, startIndex);
                 }
                 var descsMatch = Regex.Match(json, "\"descs\"\\s*:\\s*\\[", RegexOptions.Singleline);
                 if (descsMatch.Success)
                 {
-                    int di = descsMatch.Index + descsMatch.Length;
-                    preset.Descs = ParseJsonStringArray(json, di);
+                    int startIndex = descsMatch.Index + descsMatch.Length;
+                    preset.Descs = ParseJsonStringArray(json, startIndex);
                 }
                 return preset;
             }
@@ -1396,14 +1396,14 @@ namespace UdpSendTool
                         var cmdsMatch = Regex.Match(obj, "\"commands\"\\s*:\\s*\\[", RegexOptions.Singleline);
                         if (cmdsMatch.Success)
                         {
-                            int ci = cmdsMatch.Index + cmdsMatch.Length;
-                            preset.Commands = ParseJsonStringArray(obj, ci);
+                            int startIndex = cmdsMatch.Index + cmdsMatch.Length;
+                            preset.Commands = ParseJsonStringArray(obj, startIndex);
                         }
                         var descsMatch = Regex.Match(obj, "\"descs\"\\s*:\\s*\\[", RegexOptions.Singleline);
                         if (descsMatch.Success)
                         {
-                            int di = descsMatch.Index + descsMatch.Length;
-                            preset.Descs = ParseJsonStringArray(obj, di);
+                            int startIndex = descsMatch.Index + descsMatch.Length;
+                            preset.Descs = ParseJsonStringArray(obj, startIndex);
                         }
                         result.Add(preset);
                     }

@@ -108,10 +108,10 @@ namespace UdpSendTool
             const int longThresholdTiled = 15;  // 平铺模式（340px 宽的行）：≈15 字符开始截断
             InputBox.TextChanged += (s, e) =>
             {
-                int th = tiled ? longThresholdTiled : longThreshold;
+                int threshold = tiled ? longThresholdTiled : longThreshold;
                 // Only text longer than the threshold shows as a tooltip. Passing an empty string
                 // removes the tooltip.
-                inputToolTip.SetToolTip(InputBox, InputBox.Text.Length > th ? InputBox.Text : "");
+                inputToolTip.SetToolTip(InputBox, InputBox.Text.Length > threshold ? InputBox.Text : "");
             };
             InputBox.DoubleClick += (s, e) =>
             {
