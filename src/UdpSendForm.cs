@@ -115,11 +115,13 @@ namespace UdpSendTool
             // 图标
             try
             {
-                Stream resStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("UdpSendTool.app.ico");
-                if (resStream != null)
+                using (Stream resStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("UdpSendTool.app.ico"))
                 {
-                    // If the embedded icon is missing or unreadable, the default icon stays.
-                    this.Icon = new Icon(resStream);
+                    if (resStream != null)
+                    {
+                        // If the embedded icon is missing or unreadable, the default icon stays.
+                        this.Icon = new Icon(resStream);
+                    }
                 }
             }
             catch { }

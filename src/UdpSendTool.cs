@@ -713,10 +713,12 @@ namespace UdpSendTool
 
             try
             {
-                var stream = System.Reflection.Assembly.GetExecutingAssembly()
-                    .GetManifestResourceStream("UdpSendTool.app.ico");
-                // If the resource is missing or unreadable, the form keeps its default icon.
-                if (stream != null) this.Icon = new Icon(stream);
+                using (var stream = System.Reflection.Assembly.GetExecutingAssembly()
+                    .GetManifestResourceStream("UdpSendTool.app.ico"))
+                {
+                    // If the resource is missing or unreadable, the form keeps its default icon.
+                    if (stream != null) this.Icon = new Icon(stream);
+                }
             }
             catch { }
 
